@@ -1,0 +1,178 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Windows;
+
+namespace VBCableModernInstaller
+{
+    internal static class Program
+    {
+        private static Mutex instanceMutex;
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            bool install = HasSwitch(args, "--install");
+            bool uninstall = HasSwitch(args, "--uninstall");
+            bool quiet = HasSwitch(args, "--quiet") || HasSwitch(args, "-q") || HasSwitch(args, "/S");
+            bool createdNew;
+
+            try
+            {
+                instanceMutex = new Mutex(true, "Global\\VB-CABLE-Modern-Installer-8D91D27A", out createdNew);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                instanceMutex = new Mutex(true, "VB-CABLE-Modern-Installer-8D91D27A", out createdNew);
+            }
+
+            if (!createdNew)
+            {
+                HeadlessInstaller.WriteLog("安装程序已经在运行。");
+                if (!quiet)
+                {
+                    MessageBox.Show("安装程序已经在运行。", "VB-CABLE_lorlelia", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                return HeadlessInstaller.AlreadyRunning;
+            }
+
+            try
+            {
+                if (install && uninstall)
+                {
+                    HeadlessInstaller.WriteLog("不能同时指定 --install 和 --uninstall。");
+                    if (!quiet)
+                    {
+                        MessageBox.Show("不能同时指定 --install 和 --uninstall。", "VB-CABLE_lorlelia", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
+                    return 1;
+                }
+
+                if (install || uninstall)
+                {
+                    return HeadlessInstaller.Run(uninstall);
+                }
+
+                AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs eventArgs)
+                {
+                    Exception ex = eventArgs.ExceptionObject as Exception;
+                    MessageBox.Show(ex == null ? "发生未知错误。" : ex.Message, "VB-CABLE_lorlelia 安装错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                };
+
+                Application app = new Application();
+                app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                app.Run(new InstallerWindow());
+                return HeadlessInstaller.Success;
+            }
+            finally
+            {
+                GC.KeepAlive(instanceMutex);
+            }
+        }
+
+        private static bool HasSwitch(string[] args, string name)
+        {
+            if (args == null)
+            {
+                return false;
+            }
+
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (string.Equals(args[i], name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+
+    internal static class HeadlessInstaller
+    {
+        internal const int Success = 0;
+        internal const int Failure = 1;
+        internal const int AlreadyRunning = 2;
+        internal const int NotAdmin = 3;
+        internal const int RebootRequired = 3010;
+        internal static readonly string LogPath = Path.Combine(Path.GetTempPath(), "vbcable-modern-install.log");
+
+        internal static void WriteLog(string message)
+        {
+            try
+            {
+                File.WriteAllText(
+                    LogPath,
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine,
+                    new UTF8Encoding(false));
+            }
+            catch
+            {
+            }
+        }
+
+        internal static int Run(bool uninstall)
+        {
+            try
+            {
+                if (Environment.OSVersion.Version < new Version(6, 1))
+                {
+                    WriteLog("此现代安装器支持 Windows 7 SP1 及更高版本。");
+                    return Failure;
+                }
+
+                if (!IsAdministrator())
+                {
+                    WriteLog("安装器没有获得管理员权限。");
+                    return NotAdmin;
+                }
+
+                if (uninstall)
+                {
+                    if (DriverManager.IsInstalled())
+                    {
+                        DriverRemovalResult uninstallResult = DriverManager.Uninstall();
+                        Payload.UnregisterAndScheduleCleanup();
+                        WriteLog(uninstallResult.RestartRequired ? "卸载完成，需要重启。" : "卸载完成。");
+                        return uninstallResult.RestartRequired ? RebootRequired : Success;
+                    }
+
+                    Payload.UnregisterAndScheduleCleanup();
+                    WriteLog("未安装虚拟声卡，无需卸载。");
+                    return Success;
+                }
+
+                string packageRoot = PackageLocator.FindPackageRoot();
+                PackageIntegrity.Verify(packageRoot);
+                string installRoot = Payload.InstallFiles(packageRoot);
+                bool reboot = DriverManager.InstallOrRepair(installRoot);
+                EndpointRenameResult endpoints = AudioEndpointManager.ApplyCustomNames();
+                Payload.RegisterUninstall();
+                string result = reboot ? "安装完成，需要重启。" : "安装完成。";
+                if (!endpoints.Success && !string.IsNullOrEmpty(endpoints.Warning))
+                {
+                    result += " " + endpoints.Warning;
+                }
+
+                WriteLog(result);
+                return reboot ? RebootRequired : Success;
+            }
+            catch (Exception ex)
+            {
+                WriteLog("失败：" + ex.Message);
+                return Failure;
+            }
+        }
+
+        private static bool IsAdministrator()
+        {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            WindowsPrincipal principal = new WindowsPrincipal(identity);
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        }
+    }
+}
