@@ -175,4 +175,83 @@ namespace VBCableModernInstaller
             return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
     }
+
+    internal static class PackageLocator
+    {
+        internal const string PackageFolderName = "VBCABLE_Driver_Pack43";
+
+        internal static string FindPackageRoot()
+        {
+            string installerFolder = AppDomain.CurrentDomain.BaseDirectory;
+            string packageFolder = Path.Combine(installerFolder, PackageFolderName);
+            foreach (string candidate in new string[] { packageFolder, installerFolder })
+            {
+                if (File.Exists(Path.Combine(candidate, DriverManager.InfName)))
+                {
+                    return candidate;
+                }
+            }
+
+            throw new DirectoryNotFoundException("找不到原版驱动包。请把 " + PackageFolderName + " 文件夹（含 " +
+                DriverManager.InfName + "）放在安装程序旁边：" + packageFolder);
+        }
+    }
+
+    internal static class PackageIntegrity
+    {
+        internal const string ManifestName = "SHA256SUMS";
+
+        internal static void Verify(string root)
+        {
+            string manifest = Path.Combine(root, ManifestName);
+            if (!File.Exists(manifest))
+            {
+                throw new FileNotFoundException("驱动包缺少校验清单 " + ManifestName + "。", manifest);
+            }
+
+            int verified = 0;
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                foreach (string line in File.ReadAllLines(manifest))
+                {
+                    string entry = line.Trim();
+                    if (entry.Length == 0)
+                    {
+                        continue;
+                    }
+
+                    int separator = entry.IndexOf(' ');
+                    if (separator != 64)
+                    {
+                        throw new InvalidDataException("校验清单 " + ManifestName + " 格式错误：" + entry);
+                    }
+
+                    string name = entry.Substring(separator).TrimStart(' ', '*');
+                    string path = Path.Combine(root, name);
+                    if (!File.Exists(path))
+                    {
+                        throw new FileNotFoundException("驱动包缺少文件：" + name, path);
+                    }
+
+                    byte[] hash;
+                    using (FileStream stream = File.OpenRead(path))
+                    {
+                        hash = sha256.ComputeHash(stream);
+                    }
+
+                    if (!string.Equals(BitConverter.ToString(hash).Replace("-", ""), entry.Substring(0, separator), StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new InvalidDataException("驱动文件校验失败，文件已被修改或损坏：" + name);
+                    }
+
+                    verified++;
+                }
+            }
+
+            if (verified == 0)
+            {
+                throw new InvalidDataException("校验清单 " + ManifestName + " 是空的。");
+            }
+        }
+    }
 }

@@ -442,7 +442,7 @@ namespace VBCableModernInstaller
                 string driverRoot = await Task.Run(delegate { return Payload.InstallFiles(sourceRoot); });
 
                 detailText.Text = "正在创建虚拟音频设备…";
-                bool restartRequired = await Task.Run(delegate { return DriverManager.Install(driverRoot); });
+                bool restartRequired = await Task.Run(delegate { return DriverManager.InstallOrRepair(driverRoot); });
 
                 detailText.Text = "正在设置声音设备名称…";
                 EndpointRenameResult renameResult = await Task.Run(delegate { return AudioEndpointManager.ApplyCustomNames(); });
