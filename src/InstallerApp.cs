@@ -48,7 +48,7 @@ namespace VBCableModernInstaller
                     {
                         MessageBox.Show("不能同时指定 --install 和 --uninstall。", "VB-CABLE_lorlelia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
-                    return 1;
+                    return HeadlessInstaller.Failure;
                 }
 
                 if (install || uninstall)

@@ -472,7 +472,7 @@ namespace VBCableModernInstaller
             SetBusy(true, "正在移除虚拟音频设备…");
             try
             {
-                var removal = await Task.Run(delegate { return DriverManager.Uninstall(); });
+                DriverRemovalResult removal = await Task.Run(delegate { return DriverManager.Uninstall(); });
                 await Task.Run(delegate { Payload.UnregisterAndScheduleCleanup(); });
                 installed = false;
                 string text = removal.RestartRequired ? "设备已移除。请重新启动电脑以完成清理。" :
