@@ -337,8 +337,8 @@ namespace VBCableModernInstaller
             {
                 RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
             });
-            content.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            content.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            content.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
             shell.AppendChild(content);
             button.Template = new ControlTemplate(typeof(Button)) { VisualTree = shell };
 
